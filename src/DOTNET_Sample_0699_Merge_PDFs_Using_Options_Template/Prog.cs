@@ -297,7 +297,8 @@ namespace PDFMergeCli
                 xd.DocumentElement.Attributes["TimeFormat"].Value = timeFormat;
             vars["%TIME%"] = DateTime.Now.ToString(timeFormat);
 
-            ReplaceVars(xd.DocumentElement, vars);
+            if (replaceVars)
+                ReplaceVars(xd.DocumentElement, vars);
 
             using (FileStream fileStream = File.Create(path))
             using (ICSharpCode.SharpZipLib.Zip.ZipOutputStream zipOutput = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(fileStream))

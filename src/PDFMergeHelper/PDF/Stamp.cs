@@ -188,7 +188,7 @@ namespace PDFMergeCli
                     sy -= ry;
 
                 AffineMatrix mx = new AffineMatrix();
-                mx.RotateAtPrepend(rotation, (sx + maxw / 2) * 72, (ph - sy + mindy / 2) * 72);
+                mx.RotateAtPrepend(rotation, (sx + maxw / 2) * 72, (ph - sy - mindy / 2) * 72);
                 g.MultiplyTransform(mx);                
                 if (outline)
                 {
