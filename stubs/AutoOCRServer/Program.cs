@@ -1,5 +1,6 @@
 // Stand-in AutoOCR server: offers the setting names given at its start and takes each uploaded file
-// as a job. It does no recognition: a PDF comes back as it was sent, anything else fails its job.
+// as a job under one of them. It does no recognition: a PDF comes back as it was sent; anything else,
+// or a setting it does not offer, fails the job.
 // Start: AutoOCRServer.exe PORT SETTING [SETTING ...]   (listens on 127.0.0.1)
 // It answers the requests of stubs/AutoOCR.WebService.Client.
 using System;
@@ -66,7 +67,8 @@ namespace AutoOCRServer
                 string id = Guid.NewGuid().ToString("N");
                 job = jobs[id] = new Job();
                 body = Encoding.UTF8.GetBytes(id);
-                ThreadPool.QueueUserWorkItem(_ => Process(job, upload.ToArray()));
+                bool offered = Array.IndexOf(settings, ctx.Request.QueryString["setting"]) >= 0;
+                ThreadPool.QueueUserWorkItem(_ => Process(job, upload.ToArray(), offered));
             }
             else if (path[0] == "jobs" && jobs.TryGetValue(path[1], out job))
                 body = path.Length == 2 ? Encoding.UTF8.GetBytes(job.Status) : job.Pdf;
@@ -78,11 +80,11 @@ namespace AutoOCRServer
             ctx.Response.OutputStream.Write(body, 0, body.Length);
         }
 
-        static void Process(Job job, byte[] upload)
+        static void Process(Job job, byte[] upload, bool offered)
         {
             job.Status = "Processing";
             Thread.Sleep(300);
-            if (upload.Length > 4 && Encoding.ASCII.GetString(upload, 0, 5) == "%PDF-")
+            if (offered && upload.Length > 4 && Encoding.ASCII.GetString(upload, 0, 5) == "%PDF-")
             {
                 job.Pdf = upload;
                 job.Status = "Complete";
