@@ -131,8 +131,7 @@ namespace Vintasoft.Imaging.Pdf.Content
     public enum TextRenderingMode
     {
         Fill = PdfContentByte.TEXT_RENDER_MODE_FILL,
-        Stroke = PdfContentByte.TEXT_RENDER_MODE_STROKE,
-        FillAndStroke = PdfContentByte.TEXT_RENDER_MODE_FILL_STROKE
+        Stroke = PdfContentByte.TEXT_RENDER_MODE_STROKE
     }
 }
 
@@ -142,15 +141,15 @@ namespace Vintasoft.Imaging.Pdf.Drawing
     {
         public PdfPen(System.Drawing.Color color) : this(color, 1) { }
         public PdfPen(System.Drawing.Color color, float width) { Color = color; Width = width; }
-        public System.Drawing.Color Color { get; set; }
-        public float Width { get; set; }
+        public System.Drawing.Color Color { get; private set; }
+        public float Width { get; private set; }
         public void Dispose() { }
     }
 
     public class PdfBrush
     {
         public PdfBrush(System.Drawing.Color color) { Color = color; }
-        public System.Drawing.Color Color { get; set; }
+        public System.Drawing.Color Color { get; private set; }
     }
 
     /// <summary>Draws on a page; disposing it ends the drawing</summary>
