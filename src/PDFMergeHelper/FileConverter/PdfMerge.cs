@@ -15,8 +15,11 @@ namespace FileConverter.Core
             exts.Add(".PDF");
             foreach (ImageCodecInfo codec in ImageCodecInfo.GetImageDecoders())
                 foreach (String mask in codec.FilenameExtension.Split(';'))
-                    if (mask.StartsWith("*.") && !exts.Contains(mask.Substring(1).ToUpper()))
-                        exts.Add(mask.Substring(1).ToUpper());
+                {
+                    String ext = mask.Substring(1).ToUpper();
+                    if (mask.StartsWith("*.") && !exts.Contains(ext))
+                        exts.Add(ext);
+                }
             return exts.ToArray();
         }
     }
