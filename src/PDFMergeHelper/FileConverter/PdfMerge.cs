@@ -15,11 +15,8 @@ namespace FileConverter.Core
             exts.Add(".PDF");
             foreach (ImageCodecInfo codec in ImageCodecInfo.GetImageDecoders())
                 foreach (String mask in codec.FilenameExtension.Split(';'))
-                {
-                    String ext = mask.Substring(1).ToUpper();
-                    if (mask.StartsWith("*.") && !exts.Contains(ext))
-                        exts.Add(ext);
-                }
+                    if (mask.StartsWith("*.") && !exts.Contains(mask.Substring(1).ToUpper()))
+                        exts.Add(mask.Substring(1).ToUpper());
             return exts.ToArray();
         }
     }
