@@ -69,6 +69,8 @@ namespace PDFMergeHelper.Tests
             Assert.Equal("Failed to connect the AutoOCR service", Client("http://127.0.0.1:" + FreePort() + "/").PerformOCR(src, src + ".pdf", "Fast"));
             Assert.Equal("OCR error: Failed", Client(address).PerformOCR(src, src + ".pdf", "Fast"));
             Assert.False(File.Exists(src + ".pdf"));
+            File.WriteAllText(src, "%PDF-1.4 scanned page");
+            Assert.NotEqual("", Client(address).PerformOCR(src, Path.Combine(src + ".missing", "out.pdf"), "Fast"));
         }
 
         [Fact]

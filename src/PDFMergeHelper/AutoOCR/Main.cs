@@ -123,6 +123,10 @@ namespace PDFMergeCli
                 {
                     strRet = strRet + " " + ex.InnerException.Message;
                 }
+                else
+                {
+                    strRet = strRet + " " + ex.Message;
+                }
             }
             return strRet;
         }
