@@ -31,7 +31,7 @@ namespace PDFMergeCli
     {
         static PointF Rotate(PointF point, PointF center, float angle)
         {
-            angle = (float)((double)angle * Math.PI / 180);
+            angle = (float)(angle * Math.PI / 180);
             float sn = (float)Math.Sin(angle);
             float cs = (float)Math.Cos(angle);
             float tx = point.X - center.X;
@@ -164,18 +164,18 @@ namespace PDFMergeCli
                 PointF p2 = Rotate(new PointF(sx + maxw, sy), center, -rotation);
                 PointF p3 = Rotate(new PointF(sx + maxw, sy - mindy), center, -rotation);
                 PointF p4 = Rotate(new PointF(sx, sy - mindy), center, -rotation);
-                float x1 = (float)Math.Min(p1.X, p2.X);
-                float x2 = (float)Math.Max(p1.X, p2.X);
-                float y1 = (float)Math.Min(p1.Y, p2.Y);
-                float y2 = (float)Math.Max(p1.Y, p2.Y);
-                x1 = (float)Math.Min(x1, p3.X);
-                x2 = (float)Math.Max(x2, p3.X);
-                y1 = (float)Math.Min(y1, p3.Y);
-                y2 = (float)Math.Max(y2, p3.Y);
-                x1 = (float)Math.Min(x1, p4.X);
-                x2 = (float)Math.Max(x2, p4.X);
-                y1 = (float)Math.Min(y1, p4.Y);
-                y2 = (float)Math.Max(y2, p4.Y);
+                float x1 = Math.Min(p1.X, p2.X);
+                float x2 = Math.Max(p1.X, p2.X);
+                float y1 = Math.Min(p1.Y, p2.Y);
+                float y2 = Math.Max(p1.Y, p2.Y);
+                x1 = Math.Min(x1, p3.X);
+                x2 = Math.Max(x2, p3.X);
+                y1 = Math.Min(y1, p3.Y);
+                y2 = Math.Max(y2, p3.Y);
+                x1 = Math.Min(x1, p4.X);
+                x2 = Math.Max(x2, p4.X);
+                y1 = Math.Min(y1, p4.Y);
+                y2 = Math.Max(y2, p4.Y);
                 float rx = (x2 - x1 - maxw) / 2;
                 float ry = (y2 - y1 - mindy) / 2;
                 if (horzAlignment == 0)
@@ -195,7 +195,7 @@ namespace PDFMergeCli
                     using (PdfPen pen = new PdfPen(foreColor))
                     {
                         g.SetTextRenderingMode(TextRenderingMode.Stroke);
-                        g.SetPen(new PdfPen(foreColor));
+                        g.SetPen(pen);
                         for (int i = 0; i < lines.Count; i++)
                         {
                             if (horzAlignment == 2)
@@ -215,7 +215,7 @@ namespace PDFMergeCli
                             g.DrawString(lines[i].text, font, fontSize, new PdfBrush(foreColor), new PointF((sx - (lines[i].w - maxw) / 2) * 72, (ph - sy - lines[i].dy) * 72));
                     }
                 }
-                if ((underline || strikeout))
+                if (underline || strikeout)
                 {
                     if (outline)
                     {
@@ -225,17 +225,17 @@ namespace PDFMergeCli
                                 for (int i = 0; i < lines.Count; i++)
                                 {
                                     if (horzAlignment == 2)
-                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + maxh / 10) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
+                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (ph - sy - lines[i].dy + maxh / 10) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
                                     else
-                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + maxh / 10) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
+                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (ph - sy - lines[i].dy + maxh / 10) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
                                 }
                             if (strikeout)
                                 for (int i = 0; i < lines.Count; i++)
                                 {
                                     if (horzAlignment == 2)
-                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
+                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
                                     else
-                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
+                                        g.DrawRectangle(pen, new RectangleF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72, lines[i].w1 * 72 - fontSize / 6, fontSize / 24));
                                 }
                         }
                     }
@@ -247,17 +247,17 @@ namespace PDFMergeCli
                                 for (int i = 0; i < lines.Count; i++)
                                 {
                                     if (horzAlignment == 2)
-                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + maxh / 10) * 72), new PointF((sx - (lines[i].w - maxw)) * 72 + lines[i].w1 * 72 - fontSize / 12, (float)(ph - sy - lines[i].dy + maxh / 10) * 72));
+                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (ph - sy - lines[i].dy + maxh / 10) * 72), new PointF((sx - (lines[i].w - maxw)) * 72 + lines[i].w1 * 72 - fontSize / 12, (ph - sy - lines[i].dy + maxh / 10) * 72));
                                     else
-                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + maxh / 10) * 72), new PointF((sx - (lines[i].w - maxw) / 2) * 72 + lines[i].w1 * 72 - fontSize / 12, (float)(ph - sy - lines[i].dy + maxh / 10) * 72));
+                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (ph - sy - lines[i].dy + maxh / 10) * 72), new PointF((sx - (lines[i].w - maxw) / 2) * 72 + lines[i].w1 * 72 - fontSize / 12, (ph - sy - lines[i].dy + maxh / 10) * 72));
                                 }
                             if (strikeout)
                                 for (int i = 0; i < lines.Count; i++)
                                 {
                                     if (horzAlignment == 2)
-                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72), new PointF((sx - (lines[i].w - maxw)) * 72 + lines[i].w1 * 72 - fontSize / 12, (float)(ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72));
+                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw)) * 72 + fontSize / 12, (ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72), new PointF((sx - (lines[i].w - maxw)) * 72 + lines[i].w1 * 72 - fontSize / 12, (ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72));
                                     else
-                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (float)(ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72), new PointF((sx - (lines[i].w - maxw) / 2) * 72 + lines[i].w1 * 72 - fontSize / 12, (float)(ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72));
+                                        g.DrawLine(pen, new PointF((sx - (lines[i].w - maxw) / 2) * 72 + fontSize / 12, (ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72), new PointF((sx - (lines[i].w - maxw) / 2) * 72 + lines[i].w1 * 72 - fontSize / 12, (ph - sy - lines[i].dy + lines[i].h * 7 / 15) * 72));
                                 }
                         }
                     }
