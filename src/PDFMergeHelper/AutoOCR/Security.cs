@@ -82,8 +82,8 @@ namespace PDFMergeCli
                 str += val.ToString("X8");
                 str += open.Length.ToString("X2");
                 str += master.Length.ToString("X2");
-                str += C(open);
-                str += C(master);
+                str += Scramble(open);
+                str += Scramble(master);
                 return str;
             }
             set
@@ -100,16 +100,16 @@ namespace PDFMergeCli
                 {
                     uint val = 0;
                     UInt32.TryParse(value.Substring(2, 8), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out val);
-                    int l1 = 0;
-                    int.TryParse(value.Substring(10, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out l1);
-                    int l2 = 0;
-                    int.TryParse(value.Substring(12, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out l2);
+                    int openLength = 0;
+                    int.TryParse(value.Substring(10, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out openLength);
+                    int masterLength = 0;
+                    int.TryParse(value.Substring(12, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out masterLength);
                     open = "";
-                    if (l1 > 0)
-                        open = C(value.Substring(14, l1));
+                    if (openLength > 0)
+                        open = Scramble(value.Substring(14, openLength));
                     master = "";
-                    if (l2 > 0)
-                        master = C(value.Substring(14 + l1, l2));
+                    if (masterLength > 0)
+                        master = Scramble(value.Substring(14 + openLength, masterLength));
                     if ((val & PermNone) == PermNone)
                         eChanges = EncryptionChanges.None; else
                         if ((val & PermInsertDeleteRotatePages) == PermInsertDeleteRotatePages)
@@ -134,12 +134,12 @@ namespace PDFMergeCli
                 }
             }
         }
-        string C(string s)
+        string Scramble(string s)
         {
             string r = "";
             for (int i = 0; i < s.Length; i++)
             {
-                r += (Convert.ToChar((char)(s[i] ^ (i % 13 + 17)))).ToString();
+                r += ((char)(s[i] ^ (i % 13 + 17))).ToString();
             }
             return r;
         }
