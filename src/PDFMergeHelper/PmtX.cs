@@ -121,7 +121,7 @@ namespace PDFMergeCli
                 if (toc)
                     if (!f.ToLower().EndsWith(".toc"))
                         f += ".toc";
-                f = baseFolder + System.IO.Path.GetFileName(f);
+                f = baseFolder + Path.GetFileName(f);
                 if (File.Exists(f))
                     xe.Value = f;
             }

@@ -60,11 +60,8 @@ namespace PDFMergeCli
         public string[] GetExtensions()
         {
             List<String> exts = new List<String>();
-            if (exts.Count == 0)
-            {
-                foreach (String ext in FileConverter.Core.PdfMerge.GetSupportedExtensions())
-                    exts.Add(ext.ToLower());
-            }
+            foreach (String ext in FileConverter.Core.PdfMerge.GetSupportedExtensions())
+                exts.Add(ext.ToLower());
             exts.Sort();
             return exts.ToArray();
         }
