@@ -16,7 +16,7 @@ namespace PDFMergeCli
             Directory.CreateDirectory(outFolder);
             string stamped = Path.Combine(outFolder, "stamped.pdf");
 
-            // J4: stamp the first page, 10 mm from the top left, in a 190 x 40 mm rectangle
+            // Stamp the first page, 10 mm from the top left, in a 190 x 40 mm rectangle
             using (PdfDocument pdf = new PdfDocument(args[0]))
             {
                 Stamp.StampDocument(pdf, 1, "CONFIDENTIAL\r\nExample stamp", "Arial", 24, new RectangleF(10, 10, 190, 40),
@@ -25,7 +25,7 @@ namespace PDFMergeCli
             }
             Console.WriteLine("Stamped: " + stamped);
 
-            // J2, J1: save a template that references the stamped PDF, then open it again
+            // Save a template that references the stamped PDF, then open it again
             string pmtx = Path.Combine(outFolder, "template.pmtx");
             XmlDocument xd = new XmlDocument();
             xd.LoadXml("<PDFMerge><underlay file=\"\" /><Documents><File FileName=\"" + stamped + "\" Title=\"%FILENAME%\" /></Documents></PDFMerge>");
@@ -43,16 +43,16 @@ namespace PDFMergeCli
                 Console.WriteLine("Document unzipped to: " + file.GetAttribute("FileName") + ", title " + file.GetAttribute("Title"));
             }
 
-            // J3: encryption settings as one string
+            // Encryption settings as one string
             Security sec = new Security { EPrint = Security.EncryptionPrint.LowRes, ECopy = Security.EncryptionCopy.Accessibility, Open = "open", Master = "owner" };
             Security back = new Security { String = sec.String };
             Console.WriteLine("Security: " + sec.String + " -> print " + back.EPrint + ", changes " + back.EChanges + ", copy " + back.ECopy + ", passwords " + back.Open + "/" + back.Master);
 
-            // J7
+            // The file types the merge takes
             FcPro ocr = new FcPro { Address = args.Length > 2 ? args[2] : "", User = "user", Pw = "password" };
             Console.WriteLine("Extensions: " + string.Join(" ", ocr.GetExtensions()));
 
-            // J6, J5
+            // The AutoOCR service's settings, and OCR of the stamped PDF
             if (args.Length > 2)
             {
                 Console.WriteLine("AutoOCR settings: " + string.Join(", ", ocr.GetSettings()));

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PDFMergeHelper.Tests
 {
-    // J5, J6 against the stand-in AutoOCR server on a free loopback port; J7
+    // OCR and setting names against the stand-in AutoOCR server on a free loopback port; the merge's file types
     public class FcProTests : IDisposable
     {
         readonly HttpListener server;

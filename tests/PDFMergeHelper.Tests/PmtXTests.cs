@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PDFMergeHelper.Tests
 {
-    // J1 and J2: a template saved as .pmtx and opened again
+    // A template saved as .pmtx and opened again
     public class PmtXTests
     {
         [Fact]

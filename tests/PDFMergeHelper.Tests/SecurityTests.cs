@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PDFMergeHelper.Tests
 {
-    // J3: encryption settings stored as one string
+    // Encryption settings stored as one string
     public class SecurityTests
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PDFMergeHelper.Tests
 {
-    // J4: stamps a blank A4 page (595 x 842 pt) and reads it back with PdfPig
+    // Stamps a blank A4 page (595 x 842 pt) and reads it back with PdfPig
     public class StampTests
     {
         static string BlankPdf()
